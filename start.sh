@@ -11,7 +11,7 @@ if [ -z "${SKIP_BUILD:-}" ]; then
     dotnet build "$root/stubs/sqlserver" -nologo -v q
     dotnet build "$root/src" -nologo -v q
 fi
-trap 'kill $(jobs -p) 2>/dev/null' EXIT
+trap 'kill $(jobs -p) 2>/dev/null; wait' EXIT
 mono "$root/stubs/sqlserver/bin/sqlserver.exe" 14330 > "$run/sqlserver.log" 2>&1 &
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mail" > "$run/smtp.log" 2>&1 &
 fastcgi-mono-server4 --applications=/:"$root/src" --socket=tcp:127.0.0.1:9000 > "$run/fastcgi.log" 2>&1 &
