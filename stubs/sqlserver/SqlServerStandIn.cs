@@ -239,19 +239,23 @@ class Batch
         };
     }
 
+    // column = value, as often as the separator follows.
+    List<KeyValuePair<string, string>> Pairs(string separator)
+    {
+        List<KeyValuePair<string, string>> pairs = new List<KeyValuePair<string, string>>();
+        do
+        {
+            string column = Identifier();
+            Expect("=");
+            pairs.Add(new KeyValuePair<string, string>(column, Value()));
+        } while (Accept(separator));
+        return pairs;
+    }
+
     // WHERE column = value [AND column = value ...], compared without regard to case.
     Func<Table, List<List<string>>> Where()
     {
-        List<KeyValuePair<string, string>> conditions = new List<KeyValuePair<string, string>>();
-        if (Accept("where"))
-        {
-            do
-            {
-                string column = Identifier();
-                Expect("=");
-                conditions.Add(new KeyValuePair<string, string>(column, Value()));
-            } while (Accept("and"));
-        }
+        List<KeyValuePair<string, string>> conditions = Accept("where") ? Pairs("and") : new List<KeyValuePair<string, string>>();
         return table =>
         {
             List<KeyValuePair<int, string>> tests = conditions.Select(c => new KeyValuePair<int, string>(table.Index(c.Key), c.Value)).ToList();
@@ -311,13 +315,7 @@ class Batch
     {
         string name = Name().Last();
         Expect("set");
-        List<KeyValuePair<string, string>> sets = new List<KeyValuePair<string, string>>();
-        do
-        {
-            string column = Identifier();
-            Expect("=");
-            sets.Add(new KeyValuePair<string, string>(column, Value()));
-        } while (Accept(","));
+        List<KeyValuePair<string, string>> sets = Pairs(",");
         Func<Table, List<List<string>>> where = Where();
         return () =>
         {
