@@ -8,7 +8,6 @@ using System.Web.UI.WebControls.WebParts;
 #endregion
 using System.Data.SqlClient;
 using System.Collections.Generic;
-using System.Web.UI.WebControls;
 
 public partial class i_patch_master : System.Web.UI.Page, System.Web.SessionState.IRequiresSessionState
 {
@@ -52,7 +51,7 @@ public partial class i_patch_master : System.Web.UI.Page, System.Web.SessionStat
             Control ctl = GetPostBackControl(this.Page);
             // The fourth '$'-separated part of the UniqueID must be the grid row container; a
             // shorter ID throws, and the catch returns -1.
-            string[] ctlID = Convert.ToString(ctl.UniqueID).Split('$');
+            string[] ctlID = ctl.UniqueID.Split('$');
             string rowV = ctlID[3].Replace("ctl", "");
             int.TryParse(rowV, out rowIndex);
             // Subtracting 2 turns the naming-container suffix into a zero-based row index, since
@@ -106,8 +105,8 @@ public partial class i_patch_master : System.Web.UI.Page, System.Web.SessionStat
             string Keyh, Valueh, insQ;
             foreach (KeyValuePair<string, string> itemh in hashvalue)
             {
-                Keyh = itemh.Key.ToString();
-                Valueh = itemh.Value.ToString();
+                Keyh = itemh.Key;
+                Valueh = itemh.Value;
                 // Updates the module's row if it exists and inserts it otherwise, so repeated
                 // calls keep one row per module.
                 insQ = "if exists (select * from IPatchStatus where ModuleName='" + Keyh + "') update IPatchStatus set UpdatedDate='" + Valueh + "' where ModuleName='" + Keyh + "' else insert into IPatchStatus (ModuleName,UpdatedDate) values('" + Keyh + "','" + Valueh + "') ";
