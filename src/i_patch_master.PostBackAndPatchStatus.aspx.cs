@@ -68,7 +68,7 @@ public partial class i_patch_master : System.Web.UI.Page, System.Web.SessionStat
 
     #endregion
 
-    public void hashvalue()
+    public void savePatchDates()
     {
         try
         {
